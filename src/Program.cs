@@ -20,10 +20,9 @@ namespace AgentUpdater
             string adminUsername = "administrator";
             string adminPassword = "password";
 
-            // The username is read only when at least two arguments are given, and the password
-            // only when at least three are given. With exactly two arguments, args[1] is not used
-            // as the password, and the default password stays.
-            if (args.Length > 1)
+            // The username is read from the first argument and the password from the second;
+            // a missing argument keeps its default.
+            if (args.Length > 0)
             {
                 adminUsername = args[0];
                 // A value prefixed with "#!ENCRYPTED!#" is decrypted after the marker is removed.
@@ -31,7 +30,7 @@ namespace AgentUpdater
                 if (adminUsername.StartsWith("#!ENCRYPTED!#"))
                     adminUsername = StringManager.DecryptTripleDESSalted(adminUsername.Replace("#!ENCRYPTED!#", ""));
             }
-            if (args.Length > 2)
+            if (args.Length > 1)
             {
                 adminPassword = args[1];
                 if (adminPassword.StartsWith("#!ENCRYPTED!#"))
@@ -79,6 +78,7 @@ namespace AgentUpdater
             {
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(regx86Key); //32-bit
                 object res = regKey.GetValue(regKeyValueName);
+                regKey.Close();
                 agentName = res.ToString();
                 if (DEBUGGING) { string message = $"Under x86 registry:\r\nFound existing agent name: {agentName}"; StringManager.GuardedWriteToEventLog("Automate Enterprise 2022 Agent", message, EventLogEntryType.Information); }
             }
@@ -93,6 +93,7 @@ namespace AgentUpdater
                 // missing value giving a null res, throws inside the try and is swallowed, so the
                 // earlier value or the default stays.
                 object res = regKey.GetValue(regKeyValueName);
+                regKey.Close();
                 agentName = res.ToString();
                 if (DEBUGGING) { string message = $"Under x64 registry:\r\nFound existing agent name: {agentName}"; StringManager.GuardedWriteToEventLog("Automate Enterprise 2022 Agent", message, EventLogEntryType.Information); }
             }
@@ -105,6 +106,7 @@ namespace AgentUpdater
             {
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(regx86Key); //32-bit
                 object res = regKey.GetValue(regKeyValueName);
+                regKey.Close();
                 agentHost = res.ToString();
                 if (DEBUGGING) { string message = $"Under x86 registry:\r\nFound existing server host: {agentHost}"; StringManager.GuardedWriteToEventLog("Automate Enterprise 2022 Agent", message, EventLogEntryType.Information); }
             }
@@ -114,6 +116,7 @@ namespace AgentUpdater
             {
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(regx64Key); //64-bit
                 object res = regKey.GetValue(regKeyValueName);
+                regKey.Close();
                 agentHost = res.ToString();
                 if (DEBUGGING) { string message = $"Under x64 registry:\r\nFound existing server host: {agentHost}"; StringManager.GuardedWriteToEventLog("Automate Enterprise 2022 Agent", message, EventLogEntryType.Information); }
             }
@@ -126,6 +129,7 @@ namespace AgentUpdater
             {
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(regx86Key); //32-bit
                 object res = regKey.GetValue(regKeyValueName);
+                regKey.Close();
                 agentPort = res.ToString();
                 if (DEBUGGING) { string message = $"Under x86 registry:\r\nFound existing server port: {agentPort}"; StringManager.GuardedWriteToEventLog("Automate Enterprise 2022 Agent", message, EventLogEntryType.Information); }
             }
@@ -135,6 +139,7 @@ namespace AgentUpdater
             {
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(regx64Key); //64-bit
                 object res = regKey.GetValue(regKeyValueName);
+                regKey.Close();
                 agentPort = res.ToString();
                 if (DEBUGGING) { string message = $"Under x64 registry:\r\nFound existing server port: {agentPort}"; StringManager.GuardedWriteToEventLog("Automate Enterprise 2022 Agent", message, EventLogEntryType.Information); }
             }
@@ -179,8 +184,10 @@ namespace AgentUpdater
             var theProcess = new Process();
             theProcess.StartInfo = procInfo;
             theProcess.Start();
-            // The installer's exit code is not checked, and Main returns once msiexec exits.
+            // A nonzero installer exit code is logged as a warning, and Main returns once msiexec exits.
             theProcess.WaitForExit();
+            if (theProcess.ExitCode != 0)
+                StringManager.GuardedWriteToEventLog("Automate Enterprise 2022 Agent", $"Agent update install ended with msiexec exit code {theProcess.ExitCode}", EventLogEntryType.Warning);
 
         }
 

@@ -45,7 +45,7 @@ namespace AgentUpdater.Tests
             SetRegistryValue(Wow6432NodeKey, "AgentName", "WowAgent");
             SetRegistryValue(StandardKey, "Host", "server.test");
 
-            string output = Run("USER PASSWORD -");
+            string output = Run("USER PASSWORD");
 
             Assert.Equal(
                 "SERVICE_NAME: AMAgent10 STATE: 1 STOPPED\n" +
@@ -63,16 +63,16 @@ namespace AgentUpdater.Tests
         }
 
         [Fact]
-        public void EncryptedUserNameIsDecryptedAndTwoArgumentsKeepDefaultPassword()
+        public void EncryptedUserNameIsDecryptedAndSecondArgumentIsThePassword()
         {
             SetService("RUNNING");
 
             // Made with the README's openssl command from lab\admin
-            string output = Run("#!ENCRYPTED!#U2FsdGVkX1/qipNRLD8VLRKKCg39sF2+TneXkLnk8Gg= NotThePassword");
+            string output = Run("#!ENCRYPTED!#U2FsdGVkX1/qipNRLD8VLRKKCg39sF2+TneXkLnk8Gg= SecondArgument");
 
             Assert.EndsWith(
                 "AGENTNAME=" + Environment.MachineName + "\nAGENTHOST=127.0.0.1\nAGENTPORT=9600\n" +
-                "ADMINUSERNAME=lab\\admin\nADMINPASSWORD=password\nNOAGENTREGISTRATION=1\n",
+                "ADMINUSERNAME=lab\\admin\nADMINPASSWORD=SecondArgument\nNOAGENTREGISTRATION=1\n",
                 output);
         }
 
@@ -81,7 +81,7 @@ namespace AgentUpdater.Tests
         {
             SetService("STOPPED");
 
-            string output = Run("USER PASSWORD -");
+            string output = Run("USER PASSWORD");
 
             Assert.DoesNotContain("msiexec", output);
             Assert.Equal(new[]
