@@ -274,7 +274,7 @@ namespace AgentUpdater
                     theProcess1.Start();
                     theProcess1.WaitForExit();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 { }
             });
 
@@ -313,7 +313,7 @@ namespace AgentUpdater
                     // This message is logged whenever msiexec returns, whatever its exit code.
                     StringManager.GuardedWriteToEventLog("Automate Enterprise 2022 Agent", "Automate Enterprise .msi uninstall successful", EventLogEntryType.Information);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 { }
             });
 
