@@ -160,7 +160,7 @@ namespace AgentUpdater
 
             var taskCache = InfoManager.GetDefaultTaskCachePath();
 
-            var installerPath = Path.Combine(taskCache, $"{msiName}");
+            var installerPath = Path.Combine(taskCache, msiName);
             var escapedPassword = EscapeMsiValue(adminPassword);
             // Every property value is quoted, and embedded quotes are doubled by EscapeMsiValue.
             // For example, a name of Lab"1 is passed as AGENTNAME="Lab""1".
@@ -170,7 +170,7 @@ namespace AgentUpdater
             var procInfo = new ProcessStartInfo();
             procInfo.UseShellExecute = true;
             procInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            procInfo.FileName = $"msiexec.exe";
+            procInfo.FileName = "msiexec.exe";
             procInfo.WorkingDirectory = Path.GetDirectoryName(installerPath);
             // Only the package file name is passed. It resolves against WorkingDirectory, which is
             // the task cache directory.
@@ -210,7 +210,7 @@ namespace AgentUpdater
 
                 procInfo.UseShellExecute = true;
                 procInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                procInfo.FileName = $"sc";
+                procInfo.FileName = "sc";
                 // The service name is built from VERSIONNUMBER. For example, "10" gives
                 // "AMAgent10".
                 procInfo.Arguments = $"stop AMAgent{VERSIONNUMBER}";
@@ -266,7 +266,7 @@ namespace AgentUpdater
 
                     procInfo.UseShellExecute = true;
                     procInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    procInfo.FileName = $"msiexec.exe";
+                    procInfo.FileName = "msiexec.exe";
                     procInfo.Arguments = $"/x {AGENT_PRODUCTKEY} /qn";
 
                     theProcess1 = new Process();
@@ -300,7 +300,7 @@ namespace AgentUpdater
 
                     procInfo.UseShellExecute = true;
                     procInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    procInfo.FileName = $"msiexec.exe";
+                    procInfo.FileName = "msiexec.exe";
                     // SHOWREMOVALDIALOG=1 is an extra property for this package's own removal
                     // logic. /qn keeps the uninstall fully silent.
                     procInfo.Arguments = $"/x {BPA_PRODUCTKEY} /qn {extraArgs}";
